@@ -30,10 +30,10 @@ namespace EvsaNor
                     return;
                 }
 
-                // Everything before the first "body=" is header lines and the text after it is the
+                // Everything before the first "body=" is header lines and all the text after it is the
                 // body. A file without "body=" makes configAndBody[1] throw, and the catch below
                 // logs it.
-                string[] configAndBody = File.ReadAllText(Path.Combine(SatinPath, Command)).Split(new string[] { "body=" }, StringSplitOptions.None);
+                string[] configAndBody = File.ReadAllText(Path.Combine(SatinPath, Command)).Split(new string[] { "body=" }, 2, StringSplitOptions.None);
                 string emailConfigStr = configAndBody[0];
                 string emailBody = configAndBody[1];
                 string[] arrConfig = Regex.Split(emailConfigStr, "\r\n|\r|\n");
@@ -43,11 +43,11 @@ namespace EvsaNor
                 {
                     if (prop != "")
                     {
-                        string[] pair = prop.Split('=');
+                        string[] pair = prop.Split(new char[] { '=' }, 2);
                         string keyName = pair[0].Replace(" ", "");
                         // A repeated key is joined with a comma, newest value first: to=a then
-                        // to=b gives "b,a". Only the text between the first and second '=' is
-                        // kept, and spaces are removed from the key only.
+                        // to=b gives "b,a". The value is all the text after the first '=', and
+                        // spaces are removed from the key only.
                         emailConfig[keyName] = (emailConfig.ContainsKey(keyName)) ? pair[1] + "," + emailConfig[keyName] : pair[1];
 
                     }
