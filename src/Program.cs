@@ -57,8 +57,8 @@ namespace EvsaNor
                 LogMaker(emailConfig);
                 string username = "SMTP_USERNAME";
                 string password = "SMTP_PASSWORD";
-                string host = "mail.smtp2go.com";
-                int port = 587;
+                string host = Environment.GetEnvironmentVariable("SMTP_HOST") ?? "mail.smtp2go.com";
+                int port = int.Parse(Environment.GetEnvironmentVariable("SMTP_PORT") ?? "587");
 
                 SmtpClient client = new SmtpClient(host, port);
                 client.Credentials = new NetworkCredential(username, password);
