@@ -60,13 +60,13 @@ namespace EvsaNor
                 string host = Environment.GetEnvironmentVariable("SMTP_HOST") ?? "mail.smtp2go.com";
                 int port = int.Parse(Environment.GetEnvironmentVariable("SMTP_PORT") ?? "587");
 
-                SmtpClient client = new SmtpClient(host, port);
+                using SmtpClient client = new SmtpClient(host, port);
                 client.Credentials = new NetworkCredential(username, password);
                 client.EnableSsl = true;
 
                 // The "from" and "subject" headers are required. A missing one throws
                 // KeyNotFoundException, which is logged and no mail is sent.
-                MailMessage mail = new MailMessage()
+                using MailMessage mail = new MailMessage()
                 {
                     From = new MailAddress(emailConfig["fromFiltered"]),
                     Subject = emailConfig["subject"],
