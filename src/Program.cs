@@ -13,7 +13,7 @@ namespace EvsaNor
     class Program
     {
         public string Command { get; set; }
-        public string SatinPath { get; set; }
+        public string FolderPath { get; set; }
         public string Process { get; set; }
         public string Log { get; set; }
 
@@ -23,7 +23,7 @@ namespace EvsaNor
             {
                 string ver = Assembly.GetExecutingAssembly().GetName().Version.ToString();
                 LogMaker("============= Log Starts Here ============");
-                LogMaker("evsanor-smtp2go.exe v" + ver + "\nMachine Name - " + Environment.MachineName + "\ncommand=" + Command + " path=" + SatinPath + " process=" + Process);
+                LogMaker("evsanor-smtp2go.exe v" + ver + "\nMachine Name - " + Environment.MachineName + "\ncommand=" + Command + " path=" + FolderPath + " process=" + Process);
                 if (Command == "")
                 {
                     LogMaker("Email config file missing");
@@ -33,7 +33,7 @@ namespace EvsaNor
                 // Everything before the first "body=" is header lines and all the text after it is the
                 // body. A file without "body=" makes configAndBody[1] throw, and the catch below
                 // logs it.
-                string[] configAndBody = File.ReadAllText(Path.Combine(SatinPath, Command)).Split(new string[] { "body=" }, 2, StringSplitOptions.None);
+                string[] configAndBody = File.ReadAllText(Path.Combine(FolderPath, Command)).Split(new string[] { "body=" }, 2, StringSplitOptions.None);
                 string emailConfigStr = configAndBody[0];
                 string emailBody = configAndBody[1];
                 string[] arrConfig = Regex.Split(emailConfigStr, "\r\n|\r|\n");
@@ -156,9 +156,9 @@ namespace EvsaNor
         {
             try
             {
-                // The log folder must already exist under SatinPath. Any failure here is
+                // The log folder must already exist under FolderPath. Any failure here is
                 // swallowed, so logging never stops the run.
-                string path = Path.Combine(SatinPath, @"log/email.txt");
+                string path = Path.Combine(FolderPath, @"log/email.txt");
                 if (!File.Exists(path))
                 {
                     using (StreamWriter sw = File.CreateText(path))
@@ -190,7 +190,7 @@ namespace EvsaNor
                     {
                         string attName = System.IO.Path.GetFileName(att);
                         // Relative paths are resolved against the working directory, not
-                        // SatinPath. The first file that fails skips all later ones.
+                        // FolderPath. The first file that fails skips all later ones.
                         Attachment attachment_ = new Attachment(Path.Combine(Directory.GetCurrentDirectory(), att));
                         attachment_.Name = attName;
                         mail.Attachments.Add(attachment_);
@@ -263,7 +263,7 @@ namespace EvsaNor
             new Program()
             {
                 Command = commandPair.ContainsKey("command") ? commandPair["command"] : "",
-                SatinPath = commandPair.ContainsKey("path") ? commandPair["path"] : "",
+                FolderPath = commandPair.ContainsKey("path") ? commandPair["path"] : "",
                 Process = commandPair.ContainsKey("process") ? commandPair["process"] : ""
             }.SendMail();
         }
