@@ -138,10 +138,10 @@ namespace EvsaNor
             try
             {
                 Match match = Regex.Match(str, "\".*?\"");
-                string sustr = Regex.Replace(str, "\".*?\"", "");
+                string unquoted = Regex.Replace(str, "\".*?\"", "");
 
-                sustr = Regex.Replace(sustr, @"(\s +|&|'|,|\(|\)|<|>|#)", "");
-                string res = string.Format("{0} {1}", match, sustr);
+                unquoted = Regex.Replace(unquoted, @"(\s +|&|'|,|\(|\)|<|>|#)", "");
+                string res = string.Format("{0} {1}", match, unquoted);
                 res = res.Trim();
                 return res;
             }
@@ -188,12 +188,12 @@ namespace EvsaNor
                 {
                     if (att != "")
                     {
-                        string attName = System.IO.Path.GetFileName(att);
+                        string attName = Path.GetFileName(att);
                         // Relative paths are resolved against the working directory, not
                         // FolderPath. The first file that fails skips all later ones.
-                        Attachment attachment_ = new Attachment(Path.Combine(Directory.GetCurrentDirectory(), att));
-                        attachment_.Name = attName;
-                        mail.Attachments.Add(attachment_);
+                        Attachment mailAttachment = new Attachment(Path.Combine(Directory.GetCurrentDirectory(), att));
+                        mailAttachment.Name = attName;
+                        mail.Attachments.Add(mailAttachment);
                     }
                 }
             }
