@@ -93,8 +93,6 @@ namespace EvsaNor
                 // each run leaves a log entry.
                 WriteLog(Log);
             }
-
-            return;
         }
 
 
